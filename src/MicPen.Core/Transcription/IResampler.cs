@@ -1,0 +1,6 @@
+namespace MicPen.Transcription;
+
+internal interface IResampler
+{
+    short[] Process(ReadOnlySpan<short> input);
+}

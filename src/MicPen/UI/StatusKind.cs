@@ -1,0 +1,10 @@
+namespace MicPen.UI;
+
+public enum StatusKind
+{
+    None,
+    Busy,
+    Success,
+    Warning,
+    Error,
+}
