@@ -231,7 +231,7 @@ public sealed class StandbyListener
         }
         else
         {
-            StartIgnoring(check.Unclear ? IgnoreReason.Unclear : IgnoreReason.NotSelf);
+            StartIgnoring(check.Unclear ? IgnoreReason.Unclear : IgnoreReason.NotOwnVoice);
             if (check.Unclear) Abandoned?.Invoke(AbandonReason.Unclear, speechMs);
             else Rejected?.Invoke(check);
         }

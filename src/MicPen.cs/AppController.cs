@@ -1961,7 +1961,7 @@ internal sealed class AppController : IDisposable
                 {
                     poll = await Server.PollSocialLoginAsync(session, Environment.MachineName, null, waiting.Token);
                 }
-                catch (ServerException e) when (e.Kind is ServerErrorKind.Network or ServerErrorKind.Timeout or ServerErrorKind.ServerError)
+                catch (ServerException e) when (e.Kind is ServerErrorKind.Network or ServerErrorKind.Unavailable)
                 {
                     Log.Warn($"ブラウザのログインを確かめられませんでした（聞き直します）: {e.Message}");
                     continue;

@@ -26,7 +26,7 @@ internal sealed class TrayIcon : IDisposable
         }
         icon = new NotifyIcon
         {
-            Icon = icons[IconFactory.LookFor(AppState.Idle, ready: true, hearingOthers: false)],
+            Icon = icons[IconFactory.LookFor(AppState.Idle, canType: true, hearingOthers: false)],
             Text = "MicPen",
             Visible = true
         };
@@ -42,7 +42,7 @@ internal sealed class TrayIcon : IDisposable
 
     public void SetState(AppState state, bool blocked, bool hearingOthers, string tooltip)
     {
-        icon.Icon = icons[IconFactory.LookFor(state, ready: !blocked, hearingOthers)];
+        icon.Icon = icons[IconFactory.LookFor(state, canType: !blocked, hearingOthers)];
         icon.Text = tooltip.Length <= 120 ? tooltip : tooltip[..120]; // NotifyIcon.Text の上限
     }
 

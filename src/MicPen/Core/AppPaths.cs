@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace MicPen.Core;
 
 public static class AppPaths

@@ -227,7 +227,7 @@ internal sealed class AppShell : IDisposable
         if (settingsWindow is not null)
         {
             settingsWindow.Activate();
-            settingsWindow.StartVoiceEnrollment(recordAsEnrollment: true);
+            settingsWindow.StartVoiceEnrollment(startStandbyAfter: true);
             return;
         }
 

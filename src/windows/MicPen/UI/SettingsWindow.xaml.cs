@@ -864,7 +864,7 @@ public partial class SettingsWindow : System.Windows.Window
                 ? "「" + heard + "」はもう入っています。"
                 : $"「{heard}」を足しました。{DescribePhrase(phraseBox.Text)}聞き取りは漢字になったりひらがなになったりするので、あと 1〜2 回押して足しておくと確実です。");
         }
-        catch (ServerException ex)
+        catch (Exception ex) when (ex is ServerException or TranscriptionException)
         {
             if (!closed) SnippetStatus.Show(StatusKind.Error, ex.Message);
         }
