@@ -217,7 +217,7 @@ public sealed class AccountTests
 }
 
 /// <summary>AppPaths.LogsDir を差し替えるテストは、このまとまりで順に走らせる</summary>
-[Collection("AppPaths.LogsDir")]
+[Collection("AppPaths")]
 public sealed class LogBundleTests
 {
     [Fact]
