@@ -6,7 +6,7 @@ namespace MicPen.Transcription;
 /// <c>SpokenText</c> があれば、それを話した内容として使う。
 /// <c>SentAudioSeconds</c> は送った音の長さ。
 /// </summary>
-public sealed record LiveResult(string Failure, string RawText, string InsertedText,
+public sealed record LiveResult(string? Failure, string RawText, string InsertedText,
     nint Target, double SentAudioSeconds, string? SpokenText = null)
 {
     public bool HasText => RawText.Trim().Length > 0;

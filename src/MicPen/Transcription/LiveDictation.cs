@@ -496,7 +496,7 @@ public sealed class LiveDictation : IAsyncDisposable
         await consumer;
         ClearPreview();
         // Failure が null なら失敗していない（LiveResult は null を受け取る）
-        return new LiveResult(failure!, raw.ToString(), inserted.ToString(), target, SentAudioSeconds, spoken.ToString());
+        return new LiveResult(failure, raw.ToString(), inserted.ToString(), target, SentAudioSeconds, spoken.ToString());
     }
 
     public async ValueTask DisposeAsync()
