@@ -26,9 +26,6 @@ internal sealed class ForegroundTracker : IDisposable
     [return: MarshalAs(UnmanagedType.Bool)]
     private static extern bool IsWindowVisible(nint hWnd);
 
-    [DllImport("user32.dll")]
-    private static extern uint GetWindowThreadProcessId(nint hWnd, out uint processId);
-
     // フックが呼ぶ間、デリゲートが回収されないように持っておく
     private readonly WinEventProc callback;
     private nint hook;
@@ -70,13 +67,13 @@ internal sealed class ForegroundTracker : IDisposable
         {
             return false;
         }
-        return GetWindowThreadProcessId(hwnd, out var processId) != 0 && processId != (uint)Environment.ProcessId;
+        return NativeMethods.GetWindowThreadProcessId(hwnd, out var processId) != 0 && processId != (uint)Environment.ProcessId;
     }
 
     /// <summary>ウィンドウのアプリのプロセス名。わからなければ null。</summary>
     public static string? GetProcessName(nint hwnd)
     {
-        if (hwnd == nint.Zero || GetWindowThreadProcessId(hwnd, out var processId) == 0)
+        if (hwnd == nint.Zero || NativeMethods.GetWindowThreadProcessId(hwnd, out var processId) == 0)
         {
             return null;
         }
