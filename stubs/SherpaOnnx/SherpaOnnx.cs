@@ -1,7 +1,8 @@
 // org.k2fsa.sherpa.onnx パッケージの小さな代役（このパッケージはここでは配られていない）。
 // MicPen の呼び出し側（src/MicPen/Audio/VoiceActivity.cs, SpeakerVerifier.cs）が使う型と
 // メンバーだけを、同じ形で持つ。モデルファイルは読まない。話し声の判定は窓ごとの音の
-// エネルギーから、声紋は周波数帯ごとの平均の強さから、受け取ったサンプルで実際に計算する。
+// エネルギーを後について行く騒音の床と比べて、声紋は周波数帯ごとの平均の強さから、
+// 受け取ったサンプルで実際に計算する。
 using System.Runtime.InteropServices;
 
 namespace SherpaOnnx;
@@ -24,15 +25,20 @@ public struct VadModelConfig
 }
 
 /// <summary>
-/// 窓（WindowSize サンプル）ごとのエネルギーを話し声らしさ（0〜1）に直して閾値と比べる。
+/// 窓（WindowSize サンプル）ごとのエネルギーを、騒音の床（直近の一番静かな窓）からの高さで
+/// 話し声らしさ（0〜1）に直して閾値と比べる。床にとどまる定常の雑音は、どの大きさでも声と取らない。
 /// 話し始めは MinSpeechDuration 続いてから、話し終わりは MinSilenceDuration 静かになってから決める。
 /// 話し終わった区間は Pop まで溜めておく。
 /// </summary>
 public class VoiceActivityDetector : IDisposable
 {
     // VoiceActivity は声の山を RMS 0.03 前後に揃えて渡す。その 1/3 (-40 dBFS) を 0.5 にする。
+    // 騒音の床がそれより高いときは、床から MarginDb 上を 0.5 にする。
     private const double MidDb = -40;
+    private const double MarginDb = 9;
     private const double SpreadDb = 3;
+    // 騒音の床は、この長さのうちで一番静かな窓
+    private const double FloorSeconds = 1.5;
     // Silero と同じく、話している間は閾値をこれだけ下げて見る。
     private const float Hysteresis = 0.15f;
 
@@ -42,6 +48,8 @@ public class VoiceActivityDetector : IDisposable
     private readonly List<float> pending = new();
     private readonly List<float> current = new();
     private readonly Queue<float[]> segments = new();
+    private readonly Queue<double> recentDb = new();
+    private readonly int floorWindows;
     private int queuedSamples;
     private bool triggered;
     private int silenceFrom = -1;
@@ -51,6 +59,7 @@ public class VoiceActivityDetector : IDisposable
         vad = config.SileroVad;
         sampleRate = config.SampleRate;
         bufferSamples = (int)(bufferSizeInSeconds * config.SampleRate);
+        floorWindows = (int)(FloorSeconds * config.SampleRate / vad.WindowSize);
     }
 
     public void AcceptWaveform(float[] samples)
@@ -68,7 +77,10 @@ public class VoiceActivityDetector : IDisposable
         double energy = 0;
         foreach (var x in window) energy += x * x;
         var db = 10 * Math.Log10(energy / window.Length + 1e-12);
-        var probability = 1 / (1 + Math.Exp(-(db - MidDb) / SpreadDb));
+        recentDb.Enqueue(db);
+        if (recentDb.Count > floorWindows) recentDb.Dequeue();
+        var mid = Math.Max(MidDb, recentDb.Min() + MarginDb);
+        var probability = 1 / (1 + Math.Exp(-(db - mid) / SpreadDb));
 
         if (!triggered)
         {
@@ -121,6 +133,7 @@ public class VoiceActivityDetector : IDisposable
         pending.Clear();
         current.Clear();
         segments.Clear();
+        recentDb.Clear();
         queuedSamples = 0;
         triggered = false;
         silenceFrom = -1;

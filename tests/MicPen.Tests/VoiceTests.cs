@@ -13,16 +13,16 @@ public class VoiceTests
     private static readonly Speaker Low = new(115, [700, 1200, 2600]);
     private static readonly Speaker High = new(215, [850, 1550, 3000]);
 
-    // 静かな部屋のマイクの雑音くらい (RMS 約 0.0005)
-    private static short[] Hiss(double seconds, int seed)
+    // 静かな部屋のマイクの雑音くらい (RMS 約 0.0005)。level 113 で、ふつうの部屋の雑音 (RMS 約 0.002)
+    private static short[] Hiss(double seconds, int seed, int level = 28)
     {
         var random = new Random(seed);
-        return Enumerable.Range(0, (int)(seconds * Rate)).Select(_ => (short)((random.NextDouble() * 2 - 1) * 28)).ToArray();
+        return Enumerable.Range(0, (int)(seconds * Rate)).Select(_ => (short)((random.NextDouble() * 2 - 1) * level)).ToArray();
     }
 
     // 声に似せた音: 基本周波数の倍音をフォルマントの山で形づけ、1 秒に 4 音節の強弱をつけて雑音に重ねる。
     // seed ごとに倍音の位相、声の高さとフォルマントが少しずつ変わる (同じ人の別の録音)。
-    private static short[] Voice(Speaker speaker, double seconds, int seed)
+    private static short[] Voice(Speaker speaker, double seconds, int seed, int noise = 28)
     {
         var random = new Random(seed);
         var phases = Enumerable.Range(0, 80).Select(_ => random.NextDouble() * 2 * Math.PI).ToArray();
@@ -41,16 +41,19 @@ public class VoiceTests
             wave[i] = x * Math.Abs(Math.Sin(4 * Math.PI * t));
         }
         var peak = wave.Max(Math.Abs);
-        var hiss = Hiss(seconds, seed + 1000);
+        var hiss = Hiss(seconds, seed + 1000, noise);
         return wave.Select((x, i) => (short)(x / peak * 8000 + hiss[i])).ToArray();
     }
 
-    [Fact]
-    public void SpeechIsFoundInAVoiceAndNotInNearSilence()
+    // 雑音が続くと VoiceActivity は増幅を上限近くまで上げる (6 秒あれば上がりきる)。それでも雑音を声と取らない
+    [Theory]
+    [InlineData(2, 28)]
+    [InlineData(6, 113)]
+    public void SpeechIsFoundInAVoiceAndNotInNearSilence(double noiseSeconds, int noise)
     {
-        Assert.Null(SpeakerVerifier.ExtractSpeech(Hiss(2, 1), StandbyModels.Voice.FilePath, out _));
+        Assert.Null(SpeakerVerifier.ExtractSpeech(Hiss(noiseSeconds, 1, noise), StandbyModels.Voice.FilePath, out _));
 
-        short[] clip = [.. Hiss(0.5, 2), .. Voice(Low, 1.2, 3), .. Hiss(1, 4)];
+        short[] clip = [.. Hiss(noiseSeconds, 2, noise), .. Voice(Low, 1.2, 3, noise), .. Hiss(1, 4, noise)];
         var speech = SpeakerVerifier.ExtractSpeech(clip, StandbyModels.Voice.FilePath, out _);
         Assert.NotNull(speech);
         // 1.2 秒の声から、話し始めの確かめ (0.15 秒) の分が欠け、話し終わりの待ち (0.3 秒) の分が続き、
