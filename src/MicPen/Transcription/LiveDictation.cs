@@ -163,7 +163,9 @@ public sealed class LiveDictation : IAsyncDisposable
         pendingAudio.Clear();
         var transcribe = transcribeSegment!;
         var token = stop.Token;
-        segments.Writer.TryWrite(new Segment(null, Task.Run(() => transcribe(clip, token)), false));
+        // 黙っていただけの音は送らない（空の区切りにして、打った区切りの数を下書きと揃える）
+        var transcript = clip.IsProbablySilent() ? Task.FromResult("") : Task.Run(() => transcribe(clip, token));
+        segments.Writer.TryWrite(new Segment(null, transcript, false));
     }
 
     private void OnDelta(string itemId, string delta)
@@ -385,6 +387,12 @@ public sealed class LiveDictation : IAsyncDisposable
             target = await output.PrepareTargetAsync();
         }
 
+        // 前に出すのを待つ間に止められていたら、何も打たない
+        if (cancelled)
+        {
+            return;
+        }
+
         if (piece.Keys is { } pressed)
         {
             await output.PressKeysAsync(pressed);
@@ -448,16 +456,8 @@ public sealed class LiveDictation : IAsyncDisposable
             closed = true;
             if (transcribeSegment is not null && !cancelled && pendingAudio.Count > 0)
             {
-                // 最後の区切り。黙っていただけの音は送らない
-                var tail = new AudioClip([.. pendingAudio]);
-                if (tail.IsProbablySilent())
-                {
-                    pendingAudio.Clear();
-                }
-                else
-                {
-                    CutSegment();
-                }
+                // 最後の区切り
+                CutSegment();
             }
         }
 
