@@ -72,7 +72,15 @@ public partial class VoiceEnrollWindow : Window
                 return null;
             }
         }
-        verifier = await Task.Run(() => new SpeakerVerifier(StandbyModels.Speaker.FilePath));
+        try
+        {
+            verifier = await Task.Run(() => new SpeakerVerifier(StandbyModels.Speaker.FilePath));
+        }
+        catch (Exception e)
+        {
+            Log.Error("声の判定に使うモデルを読み込めませんでした", e);
+            EnrollStatus.Show(StatusKind.Error, "モデルを読み込めませんでした。（" + e.Message + "）");
+        }
         return verifier;
     }
 

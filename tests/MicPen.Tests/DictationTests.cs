@@ -59,6 +59,18 @@ public sealed class DictationTests
     }
 
     [Fact]
+    public async Task RealtimeSessionReportsAConnectionThatDropsAfterItIsReady()
+    {
+        await using var server = new RealtimeStandIn(type => type == "session.update" ? ["""{"type":"session.updated"}"""] : null);
+        await using var session = RealtimeTranscriptionSession.Start(_ => Task.FromResult("temp-key"), Options);
+
+        session.AppendAudio(new short[1600]);
+        await session.FinishAsync(TimeSpan.FromSeconds(10));
+
+        Assert.Equal("リアルタイム変換の接続が切れました。", session.Failure);
+    }
+
+    [Fact]
     public async Task TranscriberSendsTheClipAsAWavFormAndReturnsTheText()
     {
         await using var server = new ServerStandIn(HttpStatusCode.OK, """{"text":"こんにちは"}""");
@@ -147,6 +159,12 @@ public sealed class DictationTests
         Assert.Equal(streamed, TextPostProcessor.Process(first + second));
     }
 
+    [Fact]
+    public void ASurpriseWithALongerVowelIsKeptWhole()
+    {
+        Assert.Equal("えーーっ、本当？", new FillerFilter().Push("えーーっ、本当？", true));
+    }
+
     private static int FreePort()
     {
         using var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -154,14 +172,14 @@ public sealed class DictationTests
         return ((IPEndPoint)probe.LocalEndpoint).Port;
     }
 
-    /// <summary>リアルタイム変換の WebSocket の代わり。届いた種類ごとに決まった応答を返す</summary>
+    /// <summary>リアルタイム変換の WebSocket の代わり。届いた種類ごとに決まった応答を返す（null なら接続を断ち切る）</summary>
     private sealed class RealtimeStandIn : IAsyncDisposable
     {
         private readonly HttpListener listener = new();
         private readonly CancellationTokenSource timeout = new(TimeSpan.FromSeconds(20));
         private readonly Task serving;
 
-        public RealtimeStandIn(Func<string, string[]> reply)
+        public RealtimeStandIn(Func<string, string[]?> reply)
         {
             var port = FreePort();
             listener.Prefixes.Add($"http://127.0.0.1:{port}/");
@@ -173,7 +191,7 @@ public sealed class DictationTests
         public string? Authorization { get; private set; }
         public List<string> Received { get; } = [];
 
-        private async Task ServeAsync(Func<string, string[]> reply)
+        private async Task ServeAsync(Func<string, string[]?> reply)
         {
             var context = await listener.GetContextAsync().WaitAsync(timeout.Token);
             Authorization = context.Request.Headers["Authorization"];
@@ -192,7 +210,12 @@ public sealed class DictationTests
 
                 var type = JsonDocument.Parse(buffer.AsMemory(0, length)).RootElement.GetProperty("type").GetString()!;
                 Received.Add(type);
-                foreach (var message in reply(type))
+                if (reply(type) is not { } messages)
+                {
+                    socket.Abort();
+                    return;
+                }
+                foreach (var message in messages)
                     await socket.SendAsync(Encoding.UTF8.GetBytes(message), WebSocketMessageType.Text, true, timeout.Token);
             }
         }

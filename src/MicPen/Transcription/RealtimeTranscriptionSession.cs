@@ -223,7 +223,13 @@ public sealed class RealtimeTranscriptionSession : IAsyncDisposable
 
             var receiving = ReceiveLoopAsync(token);
             var sending = SendLoopAsync(token);
-            await Task.WhenAny(receiving, sending);
+            var stopped = await Task.WhenAny(receiving, sending);
+            // 送受信が例外で止まったときは、接続が切れたとして知らせる（止めるときの中断は除く）。
+            if (stopped.IsFaulted && !token.IsCancellationRequested)
+            {
+                Log.Warn("リアルタイム変換の接続が切れました", stopped.Exception!.GetBaseException());
+                Fail("リアルタイム変換の接続が切れました。");
+            }
             await lifetime.CancelAsync();
             await Task.WhenAll(receiving.ContinueWith(static _ => { }), sending.ContinueWith(static _ => { }));
         }
