@@ -2505,7 +2505,7 @@ internal sealed class AppController : IDisposable
     {
         var certain = Practice.AddEvidence(found, texts);
         var harmful = Practice.HarmfulHints(Settings.Vocabulary);
-        var room = 100 - (Settings.Vocabulary.Count - harmful.Count);
+        var room = AppSettings.MaxVocabulary - (Settings.Vocabulary.Count - harmful.Count);
         var adopt = certain.Where(w => !Settings.Vocabulary.Contains(w)).Take(Math.Max(0, room)).ToList();
         if (harmful.Count > 0 || adopt.Count > 0)
         {
@@ -2962,7 +2962,7 @@ internal sealed class AppController : IDisposable
                 .ToList();
             practiceRound.Add((item.Word, voice, outcome.Hit));
 
-            if (!outcome.Hit && Practice.IsCertain(item.Word) && !Settings.Vocabulary.Contains(item.Word) && Settings.Vocabulary.Count < 100)
+            if (!outcome.Hit && Practice.IsCertain(item.Word) && !Settings.Vocabulary.Contains(item.Word) && Settings.Vocabulary.Count < AppSettings.MaxVocabulary)
             {
                 _ = TryAdoptHintAsync(item.Word, voice, others);
             }
@@ -2978,7 +2978,7 @@ internal sealed class AppController : IDisposable
         await hintCheckGate.WaitAsync();
         try
         {
-            if (Settings.Vocabulary.Contains(word) || Settings.Vocabulary.Count >= 100)
+            if (Settings.Vocabulary.Contains(word) || Settings.Vocabulary.Count >= AppSettings.MaxVocabulary)
             {
                 return;
             }
@@ -2999,7 +2999,7 @@ internal sealed class AppController : IDisposable
                 case HintCheck.Verdict.Adopt:
                     await dispatcher.InvokeAsync(() =>
                     {
-                        if (Settings.Vocabulary.Contains(word) || Settings.Vocabulary.Count >= 100)
+                        if (Settings.Vocabulary.Contains(word) || Settings.Vocabulary.Count >= AppSettings.MaxVocabulary)
                         {
                             return; // 確かめている間に、ほかで足されたか、いっぱいになった
                         }
