@@ -2202,7 +2202,7 @@ internal sealed class AppController : IDisposable
 
         if (jobChanged && next.CurrentJob.Length > 0)
         {
-            next.RecentJobs = next.RecentJobs.Prepend(next.CurrentJob).Distinct(StringComparer.Ordinal).Take(8).ToList();
+            next.RecentJobs = next.RecentJobs.Prepend(next.CurrentJob).Distinct(StringComparer.Ordinal).Take(AppSettings.MaxJobs).ToList();
         }
 
         next.DeviceId ??= previous.DeviceId;
@@ -2587,7 +2587,7 @@ internal sealed class AppController : IDisposable
                 Log.Info("ほかの PC でレベルをリセットしたので、この PC の練習の記録も消しました");
             }
 
-            next.Snippets = merged.Snippets.Take(10).ToList();
+            next.Snippets = merged.Snippets.Take(AppSettings.MaxSnippets).ToList();
             next.SnippetsUpdatedAt = merged.SnippetsUpdatedAt;
             if (merged.EnterPhrase is { } enterPhrase)
             {
