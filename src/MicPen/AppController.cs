@@ -2295,7 +2295,7 @@ internal sealed class AppController : IDisposable
                     return;
                 }
 
-                if (remote.Data is { Format: > 2 })
+                if (remote.Data is { Format: > SyncData.CurrentFormat })
                 {
                     Log.Info("同期のデータが新しい版のアプリの形なので、この版では同期しません");
                     return;
