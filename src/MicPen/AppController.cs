@@ -3119,9 +3119,9 @@ internal sealed class AppController : IDisposable
     /// <summary>設定の写しを変えて反映する。保存できなかったときは知らせる</summary>
     public void UpdateSettings(Action<AppSettings> change)
     {
-        var synchronization = Settings.Clone();
-        change(synchronization);
-        var problem = ApplySettings(synchronization);
+        var next = Settings.Clone();
+        change(next);
+        var problem = ApplySettings(next);
         if (problem is not null)
         {
             RaiseNotice(problem, NoticeKind.Error);
