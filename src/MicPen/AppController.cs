@@ -407,11 +407,11 @@ internal sealed class AppController : IDisposable
         }
 
         checkingTyping = true;
-        var setup = State;
+        var startState = State;
         try
         {
             var check = await Task.Run(() => textField.Check(false));
-            if (State != setup || !typingWatch.IsEnabled)
+            if (State != startState || !typingWatch.IsEnabled)
             {
                 return;
             }
