@@ -643,11 +643,11 @@ internal sealed class AppController : IDisposable
             return;
         }
 
-        var audio = recorder.DeviceName ?? "名前はわかりません";
+        var microphone = recorder.DeviceName ?? "名前はわかりません";
         var memoryInUse = session.Memory;
         Log.Info(memoryInUse is not null
-            ? $"待機を開始（マイク「{audio}」、自分の声の判定: 境目 {threshold:0.00}、覚えた声 {memoryInUse.LearnedCount} 件）"
-            : $"待機を開始（マイク「{audio}」。Bluetooth イヤホンのマイクなので、自分の声の判定はせず、声がしたら入力します）");
+            ? $"待機を開始（マイク「{microphone}」、自分の声の判定: 境目 {threshold:0.00}、覚えた声 {memoryInUse.LearnedCount} 件）"
+            : $"待機を開始（マイク「{microphone}」。Bluetooth イヤホンのマイクなので、自分の声の判定はせず、声がしたら入力します）");
 
         if (bluetooth && !bluetoothStandbyNoticed)
         {
