@@ -133,17 +133,17 @@ internal sealed class AppShell : IDisposable
             ProductLabel));
 
         if (controller.IsStandbyOn)
-            menu.Items.Add(PopupMenu.Item("待機をやめる", "\uEC54", () => _ = controller.StopStandbyAsync()));
+            menu.Items.Add(PopupMenu.Item("待機をやめる", PopupMenu.StopGlyph, () => _ = controller.StopStandbyAsync()));
         else if (talking)
-            menu.Items.Add(PopupMenu.Item("話し終える", "\uEC54", controller.StopTalk));
+            menu.Items.Add(PopupMenu.Item("話し終える", PopupMenu.StopGlyph, controller.StopTalk));
         else
-            menu.Items.Add(PopupMenu.Item("待機を始める", "\uE720", controller.StartStandby, enabled: state == AppState.Idle));
+            menu.Items.Add(PopupMenu.Item("待機を始める", PopupMenu.MicGlyph, controller.StartStandby, enabled: state == AppState.Idle));
         menu.Items.Add(new Separator());
 
-        menu.Items.Add(PopupMenu.Item("はじめかた…", "\uE897", OpenWelcome));
+        menu.Items.Add(PopupMenu.Item("はじめかた…", PopupMenu.HelpGlyph, OpenWelcome));
 
-        menu.Items.Add(PopupMenu.Item("設定…", "\uE713", OpenSettings));
-        menu.Items.Add(PopupMenu.Item("マイクボタンを表示", "\uE720", BringBackButton));
+        menu.Items.Add(PopupMenu.Item("設定…", PopupMenu.SettingsGlyph, OpenSettings));
+        menu.Items.Add(PopupMenu.Item("マイクボタンを表示", PopupMenu.MicGlyph, BringBackButton));
         menu.Items.Add(new Separator());
 
         menu.Items.Add(PopupMenu.Toggle("Windows の起動時に開く", AutoStart.IsEnabled, ToggleAutoStart));
@@ -151,9 +151,9 @@ internal sealed class AppShell : IDisposable
         menu.Items.Add(new Separator());
 
         if (controller.Updater.ReadyVersion is { } readyVersion)
-            menu.Items.Add(PopupMenu.Item($"新しい版に更新（{readyVersion}）", "\uE777", () => _ = controller.ApplyUpdateAsync()));
+            menu.Items.Add(PopupMenu.Item($"新しい版に更新（{readyVersion}）", PopupMenu.UpdateGlyph, () => _ = controller.ApplyUpdateAsync()));
 
-        menu.Items.Add(PopupMenu.Item("終了", "\uE7E8", () => Application.Current.Shutdown()));
+        menu.Items.Add(PopupMenu.Item("終了", PopupMenu.PowerGlyph, () => Application.Current.Shutdown()));
 
         PopupMenu.ShowAtCursor(menu, button);
     }
