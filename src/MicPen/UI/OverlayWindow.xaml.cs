@@ -55,9 +55,8 @@ public partial class OverlayWindow
         // left of the button instead of to its right.
         foreach (Border border in new[] { Bubble, Preview })
         {
-            var element = (FrameworkElement)border;
-            element.HorizontalAlignment = crossesScreen ? HorizontalAlignment.Right : HorizontalAlignment.Left;
-            element.Margin = crossesScreen
+            border.HorizontalAlignment = crossesScreen ? HorizontalAlignment.Right : HorizontalAlignment.Left;
+            border.Margin = crossesScreen
                 ? new Thickness(0, 0, Width - CenterX + BubbleGap, 0)
                 : new Thickness(CenterX + BubbleGap, 0, 0, 0);
         }
