@@ -385,7 +385,7 @@ public partial class SettingsWindow : System.Windows.Window
         };
         TalkModeBox.SelectedValue = draft.HoldToTalk;
         TalkKeyBox.ItemsSource = AppSettings.TalkKeys
-            .Select(k => new ComboOption(k.Item1, k.Item1 == "Ctrl" ? k.Item1 + "（おすすめ）" : k.Item1))
+            .Select(k => new ComboOption(k.Name, k.Name == "Ctrl" ? k.Name + "（おすすめ）" : k.Name))
             .ToList();
         TalkKeyBox.SelectedValue = draft.TalkKeyName;
         TalkModeBox.SelectionChanged += (_, _) => UpdateTalkMode();
@@ -406,7 +406,7 @@ public partial class SettingsWindow : System.Windows.Window
     {
         LoadTalkMode();
         VoiceSensitivityBox.ItemsSource = AppSettings.VoiceSensitivityLevels
-            .Select(l => new ComboOption(l.Item1, l.Item2))
+            .Select(l => new ComboOption(l.Level, l.Description))
             .ToList();
         VoiceSensitivityBox.SelectedValue = draft.VoiceSensitivity;
         if (VoiceSensitivityBox.SelectedIndex < 0) VoiceSensitivityBox.SelectedValue = 3;
