@@ -385,7 +385,7 @@ public partial class SettingsWindow : System.Windows.Window
         };
         TalkModeBox.SelectedValue = draft.HoldToTalk;
         TalkKeyBox.ItemsSource = AppSettings.TalkKeys
-            .Select(k => new ComboOption(k.Name, k.Name == "Ctrl" ? k.Name + "（おすすめ）" : k.Name))
+            .Select(k => new ComboOption(k.Name, k.Name == AppSettings.DefaultTalkKey ? k.Name + "（おすすめ）" : k.Name))
             .ToList();
         TalkKeyBox.SelectedValue = draft.TalkKeyName;
         TalkModeBox.SelectionChanged += (_, _) => UpdateTalkMode();
@@ -398,7 +398,7 @@ public partial class SettingsWindow : System.Windows.Window
         bool hold = TalkModeBox.SelectedValue as bool? ?? false;
         TalkKeyRow.Visibility = hold ? Visibility.Visible : Visibility.Collapsed;
         TalkModeHint.Text = hold
-            ? "「" + (TalkKeyBox.SelectedValue as string ?? "Ctrl") + "」キーを押している間だけ聞き取り、離すと入れ終えます"
+            ? "「" + (TalkKeyBox.SelectedValue as string ?? AppSettings.DefaultTalkKey) + "」キーを押している間だけ聞き取り、離すと入れ終えます"
             : "待機を始めると、自分の声で話し出したときに入ります";
     }
 
@@ -409,7 +409,7 @@ public partial class SettingsWindow : System.Windows.Window
             .Select(l => new ComboOption(l.Level, l.Description))
             .ToList();
         VoiceSensitivityBox.SelectedValue = draft.VoiceSensitivity;
-        if (VoiceSensitivityBox.SelectedIndex < 0) VoiceSensitivityBox.SelectedValue = 3;
+        if (VoiceSensitivityBox.SelectedIndex < 0) VoiceSensitivityBox.SelectedValue = AppSettings.DefaultVoiceSensitivity;
         UpdateVoiceStatus();
         EnrollVoiceButton.Click += (_, _) => OpenVoiceEnrollment(false);
         DeleteVoiceButton.Click += (_, _) => DeleteVoice();
@@ -488,7 +488,7 @@ public partial class SettingsWindow : System.Windows.Window
 
     private void LoadJob()
     {
-        JobBox.MaxLength = 30;
+        JobBox.MaxLength = AppSettings.MaxJobLength;
         foreach (string choice in draft.RecentJobs.Where(j => !JobChoices.Contains(j)).Prepend(NoJobChoice).Concat(JobChoices))
         {
             var button = new Wpf.Button
@@ -531,7 +531,7 @@ public partial class SettingsWindow : System.Windows.Window
         string current = controller.Settings.CurrentStyle;
         foreach (string style in AppSettings.Styles.Prepend(""))
         {
-            string label = style.Length == 0 ? "ふつう"
+            string label = style.Length == 0 ? AppSettings.NoStyleName
                 : AppSettings.IsTranslation(style) ? style + "に訳す"
                 : $"{style}  Lv.{controller.Practice.LevelOfStyle(style)}";
             var button = new Wpf.Button
@@ -889,20 +889,20 @@ public partial class SettingsWindow : System.Windows.Window
         snippets
             .Select(s => new VoiceSnippet { Phrase = s.Phrase.Trim(), Text = s.Text.Trim() })
             .Where(s => s.Phrase.Length > 0 && s.Text.Length > 0)
-            .Take(10)
+            .Take(AppSettings.MaxSnippets)
             .ToList();
 
     private List<VoiceSnippet> ReadSnippets() =>
         snippetRows
             .Select(r => new VoiceSnippet { Phrase = r.Phrase.Text.Trim(), Text = r.Text.Text.Trim() })
             .Where(s => s.Phrase.Length > 0 && s.Text.Length > 0)
-            .Take(10)
+            .Take(AppSettings.MaxSnippets)
             .ToList();
 
     private void UpdateSnippetStatus()
     {
         var snippets = ReadSnippets();
-        AddSnippetButton.IsEnabled = snippetRows.Count < 10;
+        AddSnippetButton.IsEnabled = snippetRows.Count < AppSettings.MaxSnippets;
         var shortPhrases = snippets
             .SelectMany(s => VoiceKeyDetector.ExpandPhrase(s.Phrase))
             .Where(p => p.Length < ShortPhraseLength)
@@ -913,7 +913,7 @@ public partial class SettingsWindow : System.Windows.Window
             SnippetStatus.Show(StatusKind.Warning, "「" + string.Join("」「", shortPhrases.Take(3)) + "」は短いので、話している途中で入ってしまうことがあります。");
             return;
         }
-        if (snippetRows.Count >= 10)
+        if (snippetRows.Count >= AppSettings.MaxSnippets)
         {
             SnippetStatus.Show(StatusKind.None, "定型文は 10 個まで登録できます。");
             return;
