@@ -652,7 +652,7 @@ public partial class SettingsWindow : System.Windows.Window
         var run = practiceRun = new CancellationTokenSource();
         UpdatePracticeBlock();
         PracticeButton.Content = "やめる";
-        var items = controller.Practice.NextRound(controller.Settings.Keywords, 10);
+        var items = controller.Practice.NextRound(controller.Settings.Keywords, PracticeBook.RoundSize);
         controller.StartPracticeRound();
         try
         {
