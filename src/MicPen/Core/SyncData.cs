@@ -87,11 +87,11 @@ public sealed class SyncData
         var removedAt = new Dictionary<string, DateTimeOffset>(remote.VocabularyRemovedAt, StringComparer.Ordinal);
         foreach (var (word, t) in local.VocabularyRemovedAt)
             removedAt[word] = removedAt.TryGetValue(word, out var u) && u > t ? u : t;
-        var (words2, addedAt) = MergeVocabulary(local, remote, removedAt);
+        var (vocabulary, addedAt) = MergeVocabulary(local, remote, removedAt);
 
         return new SyncData
         {
-            Vocabulary = words2,
+            Vocabulary = vocabulary,
             VocabularyAddedAt = addedAt,
             VocabularyRemovedAt = removedAt,
             ResetAt = resetAt,
@@ -139,11 +139,11 @@ public sealed class SyncData
     {
         var outer = remote.ToDictionary(p => p.Key, p => new Dictionary<string, int>(p.Value),
             StringComparer.Ordinal);
-        foreach (var (dev, names) in local)
+        foreach (var (name, byDevice) in local)
         {
-            if (!outer.TryGetValue(dev, out var inner)) outer[dev] = inner = [];
-            foreach (var (name, v) in names)
-                inner[name] = Math.Max(v, inner.GetValueOrDefault(name));
+            if (!outer.TryGetValue(name, out var inner)) outer[name] = inner = [];
+            foreach (var (device, v) in byDevice)
+                inner[device] = Math.Max(v, inner.GetValueOrDefault(device));
         }
         return outer;
     }
