@@ -75,7 +75,7 @@ public sealed class AppSettings
             .ToList();
     }
 
-    public int VoiceSensitivity { get; set; } = 3;
+    public int VoiceSensitivity { get; set; } = DefaultVoiceSensitivity;
 
     public string? LoginEmail { get; set; }
 
@@ -89,7 +89,7 @@ public sealed class AppSettings
     [JsonIgnore]
     public int TalkKeyCode => HoldToTalk ? (TalkKeys.FirstOrDefault(k => k.Name == TalkKey).VirtualKey is var vk and > 0 ? vk : TalkKeys[0].VirtualKey) : 0;
 
-    public string TalkKey { get; set; } = "Ctrl";
+    public string TalkKey { get; set; } = DefaultTalkKey;
 
     public double? ButtonLeft { get; set; }
     public double? ButtonTop { get; set; }

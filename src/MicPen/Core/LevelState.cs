@@ -4,5 +4,5 @@ namespace MicPen.Core;
 public sealed record LevelState(int Level, int Into, int Needed)
 {
     /// <summary>もう上がらないレベルに着いたか。</summary>
-    public bool IsMax => Level >= 1000;
+    public bool IsMax => Level >= PracticeBook.MaxLevel;
 }

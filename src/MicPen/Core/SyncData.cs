@@ -63,7 +63,7 @@ public sealed class SyncData
         var (snippets, snippetsAt) = local.SnippetsUpdatedAt is not null || remote.SnippetsUpdatedAt is not null
             ? Newer(local.Snippets, local.SnippetsUpdatedAt, remote.Snippets, remote.SnippetsUpdatedAt)
             : (remote.Snippets.Concat(local.Snippets).DistinctBy(s => s.Phrase, StringComparer.Ordinal)
-                    .Take(10).ToList(), (DateTimeOffset?)null);
+                    .Take(AppSettings.MaxSnippets).ToList(), (DateTimeOffset?)null);
         var (enter, enterAt) = Newer(local.EnterPhrase, local.EnterPhraseUpdatedAt,
             remote.EnterPhrase, remote.EnterPhraseUpdatedAt);
         var (job, jobAt) = Newer(local.Job, local.JobUpdatedAt, remote.Job, remote.JobUpdatedAt);
@@ -128,7 +128,7 @@ public sealed class SyncData
         var list = times.OrderBy(p => p.Value)
             .ThenBy(p => p.Key, StringComparer.Ordinal)
             .Select(p => p.Key)
-            .TakeLast(100).ToList();
+            .TakeLast(AppSettings.MaxVocabulary).ToList();
         return (list, list.Where(w => times[w] != DateTimeOffset.MinValue)
             .ToDictionary(w => w, w => times[w], StringComparer.Ordinal));
     }
