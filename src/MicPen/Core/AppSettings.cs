@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using MicPen.Hotkeys;
 
 namespace MicPen.Core;
 
@@ -26,9 +27,9 @@ public sealed class AppSettings
 
     public static readonly IReadOnlyList<(string Name, int VirtualKey)> TalkKeys =
     [
-        ("Ctrl", 0x11),
-        ("Shift", 0x10),
-        ("Alt", 0x12),
+        ("Ctrl", TalkKeyGate.AnyCtrl),
+        ("Shift", TalkKeyGate.AnyShift),
+        ("Alt", TalkKeyGate.AnyAlt),
     ];
 
     public const string DefaultTalkKey = "Ctrl";
