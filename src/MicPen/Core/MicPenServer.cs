@@ -218,9 +218,9 @@ public sealed class MicPenServer(HttpClient http, Func<string> baseUrl)
         return [.. arr.EnumerateArray()
             .Where(w => w.ValueKind == JsonValueKind.String)
             .Select(w => w.GetString()!.Trim())
-            .Where(w => w.Length > 0 && w.Length <= 40)
+            .Where(w => w.Length > 0 && w.Length <= AppSettings.MaxWordLength)
             .Distinct(StringComparer.Ordinal)
-            .Take(MaxLogsDevice)];
+            .Take(AppSettings.MaxVocabulary)];
     }
 
     public TimeSpan RestyleTimeout { get; init; } = TimeSpan.FromSeconds(15);
