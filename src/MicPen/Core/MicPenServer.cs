@@ -18,9 +18,6 @@ namespace MicPen.Core;
 /// </summary>
 public sealed class MicPenServer(HttpClient http, Func<string> baseUrl)
 {
-    private readonly HttpClient _http = http;
-    private readonly Func<string> _baseUrl = baseUrl;
-
     /// <summary>
     /// 設定が空のときの送り先。
     /// </summary>
@@ -359,7 +356,7 @@ public sealed class MicPenServer(HttpClient http, Func<string> baseUrl)
     /// </summary>
     private Uri BaseUri()
     {
-        var text = _baseUrl()?.Trim();
+        var text = baseUrl()?.Trim();
         if (string.IsNullOrEmpty(text)) text = DefaultUrl;
         if (!Uri.TryCreate(text.TrimEnd('/') + "/", UriKind.Absolute, out var uri)
             || uri.Scheme is not ("https" or "http"))
@@ -402,7 +399,7 @@ public sealed class MicPenServer(HttpClient http, Func<string> baseUrl)
         HttpResponseMessage response;
         try
         {
-            response = await _http.SendAsync(request, timeoutSource.Token);
+            response = await http.SendAsync(request, timeoutSource.Token);
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
