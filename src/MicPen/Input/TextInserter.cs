@@ -363,7 +363,7 @@ internal sealed class TextInserter : ILiveTextOutput
     {
         return new INPUT
         {
-            type = InputKeyboard,
+            type = INPUT_KEYBOARD,
             U = new InputUnion
             {
                 ki = new KEYBDINPUT
@@ -390,7 +390,7 @@ internal sealed class TextInserter : ILiveTextOutput
     {
         return new INPUT
         {
-            type = InputKeyboard,
+            type = INPUT_KEYBOARD,
             U = new InputUnion
             {
                 ki = new KEYBDINPUT
