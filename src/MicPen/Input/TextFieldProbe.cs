@@ -126,9 +126,9 @@ internal sealed class TextFieldProbe
         {
             return new TextFieldLook(null, "入力先のウィンドウがわかりません");
         }
-        var process = NativeMethods.GetWindowThreadProcessId(window, nint.Zero);
+        var thread = NativeMethods.GetWindowThreadProcessId(window, nint.Zero);
         var info = new NativeMethods.GUITHREADINFO { cbSize = Marshal.SizeOf<NativeMethods.GUITHREADINFO>() };
-        var gotInfo = NativeMethods.GetGUIThreadInfo(process, ref info);
+        var gotInfo = NativeMethods.GetGUIThreadInfo(thread, ref info);
         var focus = gotInfo && info.hwndFocus != nint.Zero ? info.hwndFocus : window;
         var isForeground = NativeMethods.GetForegroundWindow() == window;
 
