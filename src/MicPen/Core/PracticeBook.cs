@@ -206,8 +206,8 @@ public sealed class PracticeBook
                 data.Heard[heard] = new HeardStat { Seen = earlier.Count(t => t.Contains(heard, StringComparison.Ordinal)) };
         }
 
-        foreach (var (heard, seen) in data.Heard)
-            seen.Seen += checkedTexts.Count(t => t.Contains(heard, StringComparison.Ordinal));
+        foreach (var (heard, stat) in data.Heard)
+            stat.Seen += checkedTexts.Count(t => t.Contains(heard, StringComparison.Ordinal));
 
         foreach (var (heard, meant, index) in found.Select(f => (f.Item1.Trim(), f.Item2.Trim(), f.Item3)).Distinct())
         {
