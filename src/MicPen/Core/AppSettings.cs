@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using MicPen.Hotkeys;
 
 namespace MicPen.Core;
 
@@ -26,9 +27,9 @@ public sealed class AppSettings
 
     public static readonly IReadOnlyList<(string Name, int VirtualKey)> TalkKeys =
     [
-        ("Ctrl", 0x11),
-        ("Shift", 0x10),
-        ("Alt", 0x12),
+        ("Ctrl", TalkKeyGate.AnyCtrl),
+        ("Shift", TalkKeyGate.AnyShift),
+        ("Alt", TalkKeyGate.AnyAlt),
     ];
 
     public const string DefaultTalkKey = "Ctrl";
@@ -75,7 +76,7 @@ public sealed class AppSettings
             .ToList();
     }
 
-    public int VoiceSensitivity { get; set; } = 3;
+    public int VoiceSensitivity { get; set; } = DefaultVoiceSensitivity;
 
     public string? LoginEmail { get; set; }
 
@@ -89,7 +90,7 @@ public sealed class AppSettings
     [JsonIgnore]
     public int TalkKeyCode => HoldToTalk ? (TalkKeys.FirstOrDefault(k => k.Name == TalkKey).VirtualKey is var vk and > 0 ? vk : TalkKeys[0].VirtualKey) : 0;
 
-    public string TalkKey { get; set; } = "Ctrl";
+    public string TalkKey { get; set; } = DefaultTalkKey;
 
     public double? ButtonLeft { get; set; }
     public double? ButtonTop { get; set; }

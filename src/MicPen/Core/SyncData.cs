@@ -63,7 +63,7 @@ public sealed class SyncData
         var (snippets, snippetsAt) = local.SnippetsUpdatedAt is not null || remote.SnippetsUpdatedAt is not null
             ? Newer(local.Snippets, local.SnippetsUpdatedAt, remote.Snippets, remote.SnippetsUpdatedAt)
             : (remote.Snippets.Concat(local.Snippets).DistinctBy(s => s.Phrase, StringComparer.Ordinal)
-                    .Take(10).ToList(), (DateTimeOffset?)null);
+                    .Take(AppSettings.MaxSnippets).ToList(), (DateTimeOffset?)null);
         var (enter, enterAt) = Newer(local.EnterPhrase, local.EnterPhraseUpdatedAt,
             remote.EnterPhrase, remote.EnterPhraseUpdatedAt);
         var (job, jobAt) = Newer(local.Job, local.JobUpdatedAt, remote.Job, remote.JobUpdatedAt);
@@ -87,11 +87,11 @@ public sealed class SyncData
         var removedAt = new Dictionary<string, DateTimeOffset>(remote.VocabularyRemovedAt, StringComparer.Ordinal);
         foreach (var (word, t) in local.VocabularyRemovedAt)
             removedAt[word] = removedAt.TryGetValue(word, out var u) && u > t ? u : t;
-        var (words2, addedAt) = MergeVocabulary(local, remote, removedAt);
+        var (vocabulary, addedAt) = MergeVocabulary(local, remote, removedAt);
 
         return new SyncData
         {
-            Vocabulary = words2,
+            Vocabulary = vocabulary,
             VocabularyAddedAt = addedAt,
             VocabularyRemovedAt = removedAt,
             ResetAt = resetAt,
@@ -128,7 +128,7 @@ public sealed class SyncData
         var list = times.OrderBy(p => p.Value)
             .ThenBy(p => p.Key, StringComparer.Ordinal)
             .Select(p => p.Key)
-            .TakeLast(100).ToList();
+            .TakeLast(AppSettings.MaxVocabulary).ToList();
         return (list, list.Where(w => times[w] != DateTimeOffset.MinValue)
             .ToDictionary(w => w, w => times[w], StringComparer.Ordinal));
     }
@@ -139,11 +139,11 @@ public sealed class SyncData
     {
         var outer = remote.ToDictionary(p => p.Key, p => new Dictionary<string, int>(p.Value),
             StringComparer.Ordinal);
-        foreach (var (dev, names) in local)
+        foreach (var (name, byDevice) in local)
         {
-            if (!outer.TryGetValue(dev, out var inner)) outer[dev] = inner = [];
-            foreach (var (name, v) in names)
-                inner[name] = Math.Max(v, inner.GetValueOrDefault(name));
+            if (!outer.TryGetValue(name, out var inner)) outer[name] = inner = [];
+            foreach (var (device, v) in byDevice)
+                inner[device] = Math.Max(v, inner.GetValueOrDefault(device));
         }
         return outer;
     }
