@@ -65,10 +65,10 @@ public sealed class VoiceKeyDetector
             }
 
             // 一致の後ろに続く空白・停止記号までを一致に含める
-            int end1 = i + length;
-            while (end1 < text.Length && IsTerminator(text[end1]))
-                end1++;
-            if (end1 == i + length && end1 < text.Length)
+            int matchEnd = i + length;
+            while (matchEnd < text.Length && IsTerminator(text[matchEnd]))
+                matchEnd++;
+            if (matchEnd == i + length && matchEnd < text.Length)
             {
                 // 一致に区切りが付かない: 長い語の一部なので普通の文字として扱う
                 plain.Append(text, i, length);
@@ -76,7 +76,7 @@ public sealed class VoiceKeyDetector
                 continue;
             }
 
-            if (end1 == text.Length && end1 == i + length && !end)
+            if (matchEnd == text.Length && matchEnd == i + length && !end)
             {
                 held = text[i..];
                 break;
@@ -89,7 +89,7 @@ public sealed class VoiceKeyDetector
                 output.Add(TypedPiece.Snippet(replacement));
             else
                 output.AddRange(keys.Select(TypedPiece.Press));
-            i = end1;
+            i = matchEnd;
         }
         if (plain.Length > 0)
             output.Add(TypedPiece.Of(plain.ToString()));
