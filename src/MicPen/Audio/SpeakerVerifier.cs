@@ -40,11 +40,11 @@ public sealed class SpeakerVerifier : IDisposable
     public float[] Embed(ReadOnlySpan<short> samples)
     {
         // sherpa-onnx には -1〜1 の float で渡す
-        var f = new float[samples.Length];
-        for (int i = 0; i < samples.Length; i++) f[i] = samples[i] / 32768f;
+        var audio = new float[samples.Length];
+        for (int i = 0; i < samples.Length; i++) audio[i] = samples[i] / 32768f;
 
         using var stream = extractor.CreateStream();
-        stream.AcceptWaveform(16000, f);
+        stream.AcceptWaveform(16000, audio);
         stream.InputFinished();
         return Normalize(extractor.Compute(stream));
     }
