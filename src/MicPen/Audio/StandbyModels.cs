@@ -35,7 +35,7 @@ public static class StandbyModels
 
     private static readonly SemaphoreSlim DownloadLock = new(1, 1);
 
-    public static string VoiceprintModelId => Speaker.Key + "#speech-only-v2";
+    public static string VoiceprintModelId => Speaker.Key + "#" + SpeakerVerifier.Method;
 
     public static bool IsCurrent(Voiceprint voiceprint) => voiceprint.Model == VoiceprintModelId;
 
