@@ -38,7 +38,7 @@ internal sealed class SincResampler : IResampler
             double value = 0;
             for (int index = 0; index < weights.Length; index++)
                 value += buffer[first + index] * weights[index];
-            output.Add((short)Math.Clamp(Math.Round(value), -32768.0, 32767.0));
+            output.Add((short)Math.Clamp(Math.Round(value), short.MinValue, short.MaxValue));
             produced++;
         }
         var keepFrom = (int)(produced * Down / Up - HalfWidth + 1 - bufferStart);
