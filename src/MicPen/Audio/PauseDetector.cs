@@ -1,5 +1,3 @@
-using NAudio.Dsp;
-
 namespace MicPen.Audio;
 
 /// <summary>
